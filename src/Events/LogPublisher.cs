@@ -1,6 +1,6 @@
 namespace Events
 {
-    using EngineLogging;
+    using Logging;
     using EventDispatch;
     using System;
     
@@ -89,7 +89,7 @@ namespace Events
             EventInvoker.InvokeHandlers<T1, T2, T3, T4>(this.logger, fullName, handler, arg1, arg2, arg3, arg4);
         }
 
-        private ILogger logger = new EmptyLogger();
+        private ILogger logger = new NullLogger();
 
         private string publisherTypeName = "";
     }

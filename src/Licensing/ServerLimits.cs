@@ -82,7 +82,9 @@ namespace Licensing
             if (validationMode == SocketMode.Blocking)
             {
                 CbDelegate cd = new CbDelegate(CheckAuth);
-                cd.BeginInvoke(null, null);
+                Thread checker = new Thread(new ThreadStart(cd));
+                checker.IsBackground = true;
+                checker.Start();
             }
             else
             {

@@ -1,8 +1,8 @@
 namespace Messaging
 {
     using App.Transport.Sessions;
-    using Channels;
-    using MessageFraming;
+    using Sessions;
+    using App.Networking;
     using StriveEngine;
     using StriveEngine.Tcp.Server;
     using System;
@@ -10,11 +10,11 @@ namespace Messaging
     
     internal sealed class DelimitedMessageReader : ClientSession
     {
-        public DelimitedMessageReader(MessageReader para, IPEndPoint address, CbDelegate<ClientChannel, byte[]> pointer) : base(para.GetChannel(), address, pointer)
+        public DelimitedMessageReader(MessageReader para, IPEndPoint address, CbDelegate<ClientChannel, byte[]> pointer) : base(para.GetStream(), address, pointer)
         {
             this.reader = para;
             this.buffer = new byte[this.reader.GetBufferSize()];
-            this.kmpNext = GenericKMP.Next<byte>(para.GetEndToken());
+            this.kmpNext = GenericKMP.Next<byte>(para.GetTokenEnd());
         }
         
         public byte[] GetBuffer()
@@ -39,10 +39,10 @@ namespace Messaging
         
         public byte[] GetOperationCount()
         {
-            int tokenIndex = GenericKMP.ExecuteKMP<byte>(this.buffer, 0, this.filledLength, this.reader.GetEndToken(), this.kmpNext);
+            int tokenIndex = GenericKMP.ExecuteKMP<byte>(this.buffer, 0, this.filledLength, this.reader.GetTokenEnd(), this.kmpNext);
             if ((tokenIndex < 0))
                 return null;
-            byte[] message = new byte[(tokenIndex + this.reader.GetEndToken().Length)];
+            byte[] message = new byte[(tokenIndex + this.reader.GetTokenEnd().Length)];
             Buffer.BlockCopy(this.buffer, 0, message, 0, message.Length);
             if ((this.filledLength != message.Length))
                 Buffer.BlockCopy(this.buffer, message.Length, this.buffer, 0, (this.filledLength - message.Length));

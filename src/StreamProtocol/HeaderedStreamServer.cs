@@ -1,6 +1,6 @@
 namespace StreamProtocol
 {
-    using EngineLogging;
+    using Diagnostics;
     using Network;
     using StriveEngine;
     using StriveEngine.Core;

@@ -21,7 +21,7 @@ namespace TcpServer2
             this.isPassiveServer = false;
             this.ipv4Listener = null;
             this.ipv6Listener = null;
-            this.logPublisher = new LogPublisher(new EngineLogging.EmptyLogger(), TextHelper.DecodeBase64Text("RQBTAEYAcgBhAG0AZQB3AG8AcgBrAC4AQQBnAGkAbABlAFQAYwBwAEwAaQBzAHQAZQBuAGUAcgA="));
+            this.logPublisher = new LogPublisher(new Logging.NullLogger(), TextHelper.DecodeBase64Text("RQBTAEYAcgBhAG0AZQB3AG8AcgBrAC4AQQBnAGkAbABlAFQAYwBwAEwAaQBzAHQAZQBuAGUAcgA="));
             this.isListening = false;
             this.useGenericDispatch = false;
             this.sendBufferSize = 8192;
@@ -58,7 +58,7 @@ namespace TcpServer2
             return this.isListening;
         }
 
-        public void SetConnectionCounter(Engines.EngineBase counter)
+        public void SetConnectionCounter(Connections.EngineBase counter)
         {
             this.connectionCounter = counter;
         }
@@ -201,7 +201,7 @@ namespace TcpServer2
 
         private bool isListening;
 
-        private Engines.EngineBase connectionCounter;
+        private Connections.EngineBase connectionCounter;
 
         private bool useGenericDispatch;
 

@@ -1,7 +1,7 @@
 namespace TextProtocol
 {
-    using EngineLogging;
-    using MessageFraming;
+    using Diagnostics;
+    using App.Networking;
     using StriveEngine;
     using StriveEngine.Core;
     using System;

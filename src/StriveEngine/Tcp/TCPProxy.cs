@@ -652,7 +652,8 @@ namespace Diagnostics
         Info = 0,
         Warning = 1,
         Error = 2,
-        Fatal = 3
+        Fatal = 3,
+        Standard = 4
     }
 }
 namespace StriveEngine
@@ -1079,17 +1080,6 @@ namespace Sessions
         /// to set processtype.
         /// </summary>
         Execution.ByteOrderedExecutor AsynMessageExecutor { get; }
-
-        void Close();
-
-        /// <summary>
-        /// Begin read data from client.
-        /// </summary>
-        void BeginReceive();
-        void Disconnect();
-        void Reset();
-        void GetBufferSizes(out int readTimeoutInMSecs, out int writeTimeoutInMSecs);
-        int GetPendingCount();
     }
 }
 namespace Services

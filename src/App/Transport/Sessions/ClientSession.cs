@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Net;
 using StriveEngine;
 using Execution;
+using Sessions;
 
 namespace App.Transport.Sessions
 {

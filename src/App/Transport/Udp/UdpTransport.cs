@@ -2,6 +2,7 @@ using System;
 using System.Net.Sockets;
 using System.Net;
 using StriveEngine;
+using Transport;
 
 namespace App.Transport.Udp
 {
@@ -345,7 +346,7 @@ namespace App.Transport.Udp
         /// </summary>
         /// <param name="dgram">要发送的数据报(以字节数组的形式)</param>
         /// <param name="remoteEP">发送数据的远程主机的IP终结点</param>
-        public void SendTo(byte[] dgram, IPEndPoint remoteEP)
+        public void Send(byte[] dgram, IPEndPoint remoteEP)
         {
             // The target's address family picks the socket; anything not InterNetwork goes to the
             // IPv6 socket.
@@ -375,7 +376,7 @@ namespace App.Transport.Udp
         /// </summary>
         /// <param name="dgram">要发送的数据报(以字节数组的形式)</param>
         /// <param name="remoteEP">发送数据的远程主机的IP终结点</param>
-        public void BeginSendTo(byte[] dgram, IPEndPoint remoteEP)
+        public void Post(byte[] dgram, IPEndPoint remoteEP)
         {
             if (remoteEP.AddressFamily == AddressFamily.InterNetwork)
             {

@@ -1,4 +1,4 @@
-namespace f
+namespace Logging
 {
     /// <summary>
     /// Every member does nothing, so callers can log without null checks and nothing is ever
