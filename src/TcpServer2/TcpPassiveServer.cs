@@ -150,8 +150,10 @@ namespace TcpServer2
                     Thread.Sleep(this.pollIntervalMs);
                     return true;
                 }
-                byte[] keepAliveOptions = TcpPassiveServer.CreateKeepAliveOptions(1, 20000, 2000);
-                socket.IOControl(IOControlCode.KeepAliveValues, keepAliveOptions, null);
+                // Keep-alive on, 20 s before the first probe, 2 s between probes.
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 20);
+                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 2);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, this.sendBufferSize);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, this.receiveBufferSize);
                 NetworkStream stream = new NetworkStream(socket, true);

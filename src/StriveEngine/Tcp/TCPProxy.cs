@@ -8,7 +8,7 @@ using StriveEngine;
 
 namespace StriveEngine.Tcp
 {
-    public class TCPProxy
+    public class TCPProxy : Connections.EngineBase
     {
         private TcpServer2.TcpPassiveServer tEngine;
         private string strServerIP;
@@ -121,6 +121,11 @@ namespace StriveEngine.Tcp
         {
             get { return cmConnectionPairs.Count; }
         }
+
+        int Connections.EngineBase.GetConnectionCount()
+        {
+            return ConnectionCount;
+        }
         #endregion
 
         /// <summary>
@@ -129,6 +134,7 @@ namespace StriveEngine.Tcp
         public void Initialize()
         {
             tEngine = new TcpServer2.TcpPassiveServer(Port, false);
+            tEngine.SetConnectionCounter(this);
             tEngine.ConnectionAccepted += new CbDelegate<NetworkStream, EndPoint>(tEngine_ClientConnected);
 
             tEngine.Start();
@@ -485,10 +491,14 @@ namespace UdpEngines
             oceUdpBase.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, intSocketReceiveBuffSize);
 
             //不会触发错误
-            uint IOC_IN = 0x80000000;
-            uint IOC_VENDOR = 0x18000000;
-            uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
-            oceUdpBase.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
+            // SIO_UDP_CONNRESET is a Windows-only control code.
+            if (OperatingSystem.IsWindows())
+            {
+                uint IOC_IN = 0x80000000;
+                uint IOC_VENDOR = 0x18000000;
+                uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
+                oceUdpBase.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
+            }
 
 
             //// read back local address by getsockname
@@ -589,7 +599,9 @@ namespace UdpEngines
         public void DisposeAsyn()
         {
             CbDelegate cb = new CbDelegate(Dispose);
-            cb.BeginInvoke(null, null);
+            System.Threading.Thread disposer = new System.Threading.Thread(new System.Threading.ThreadStart(cb));
+            disposer.IsBackground = true;
+            disposer.Start();
         }
     }
 }

@@ -46,7 +46,7 @@ namespace App.Transport.Udp
         public UdpTransport()
         {
             //IPv4对象, 端口自动分配
-            udpClientXIpv4 = new UdpClient(AddressFamily.InterNetwork);
+            udpClientXIpv4 = new UdpClient(0, AddressFamily.InterNetwork);
             //IPv6系统支持性检验, 如果系统支持, 那么创建IPv6对象, 本地端口使用IPv4端口
             if (Socket.OSSupportsIPv6 == true)
             {
