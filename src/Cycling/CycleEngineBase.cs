@@ -11,15 +11,15 @@ namespace Cycling
     /// </summary>
     internal abstract class CycleEngineBase : IServiceRunner
     {
-        private volatile bool stopRequested = false;
-        private volatile bool isRunning = false;
+        // Each Start makes a new run; Stop, or a later Start, ends the run before it.
+        private volatile object currentRun = null;
         private int detectSpanInSecs = 3;
 
         public event CbDelegate<Exception> EngineStopped;
 
         public bool IsRunning
         {
-            get { return this.isRunning; }
+            get { return this.currentRun != null; }
         }
 
         public int DetectSpanInSecs
@@ -30,16 +30,16 @@ namespace Cycling
 
         public virtual void Start()
         {
-            this.stopRequested = false;
-            this.isRunning = true;
-            Thread worker = new Thread(new ThreadStart(this.Run));
+            object run = new object();
+            this.currentRun = run;
+            Thread worker = new Thread(delegate () { this.Run(run); });
             worker.IsBackground = true;
             worker.Start();
         }
 
         public virtual void Stop()
         {
-            this.stopRequested = true;
+            this.currentRun = null;
         }
 
         /// <summary>
@@ -47,12 +47,12 @@ namespace Cycling
         /// </summary>
         protected abstract bool DoDetect();
 
-        private void Run()
+        private void Run(object run)
         {
             Exception error = null;
             try
             {
-                while (!this.stopRequested && this.DoDetect())
+                while (this.currentRun == run && this.DoDetect())
                 {
                     if (this.detectSpanInSecs > 0)
                         Thread.Sleep(this.detectSpanInSecs * 1000);
@@ -62,7 +62,7 @@ namespace Cycling
             {
                 error = ex;
             }
-            this.isRunning = false;
+            Interlocked.CompareExchange(ref this.currentRun, null, run);
             if (this.EngineStopped != null)
                 this.EngineStopped(error);
         }

@@ -102,9 +102,11 @@ namespace StreamServer
                 if (AsynMessageQueueEnabled)
                 {
                     stmCtx.AsynMessageExecutor.WaitOnFull();
+                    // Queued before the next read starts: a read that completes at once runs its
+                    // callback on this thread and would queue the next message first.
+                    stmCtx.AsynMessageExecutor.Enqueue(messageBuf);
                     if (!disposed && !stmCtx.NetStreamDisposed)
                         stmCtx.NetStream.BeginRead(stmCtx.GetHeaderBytes(), 0, contractHelper.MessageHeaderLength, new AsyncCallback(ServeOverLap), stmCtx);
-                    stmCtx.AsynMessageExecutor.Enqueue(messageBuf);
                 }
                 else
                 {

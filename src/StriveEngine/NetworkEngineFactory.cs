@@ -1,3 +1,5 @@
+using StriveEngine.Core;
+using StriveEngine.Tcp.Server;
 using StriveEngine.Udp;
 
 namespace StriveEngine
@@ -13,6 +15,22 @@ namespace StriveEngine
         public static IUdpEngine CreateUdpEngine()
         {
             return new UdpEngines.UdpEngine();
+        }
+
+        /// <summary>
+        /// A new tcp server of the text contract (message + end token) on the port.
+        /// </summary>
+        public static ITcpServerEngine CreateTextTcpServerEngine(int port, ITextContractHelper helper)
+        {
+            return new App.Transport.Text.TextTcpServer(port, helper);
+        }
+
+        /// <summary>
+        /// A new tcp server of the stream contract (header + body) on the port.
+        /// </summary>
+        public static ITcpServerEngine CreateStreamTcpServerEngine(int port, IStreamContractHelper helper)
+        {
+            return new StreamServer.StreamContractServer(port, helper);
         }
     }
 }

@@ -5,6 +5,9 @@ using System.Net.Sockets;
 using StriveEngine.Core;
 using TcpServer;
 using Messaging;
+using Sessions;
+using Diagnostics;
+using App.Networking;
 
 namespace App.Transport.Text
 {
