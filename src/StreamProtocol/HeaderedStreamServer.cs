@@ -57,8 +57,10 @@ namespace StreamProtocol
                     Buffer.BlockCopy(this.headerBuffer, 0, message, 0, this.headerBuffer.Length);
                     NetworkHelper.ReadExactly(stream, message, this.headerBuffer.Length, bodyLength);
                 }
-                stream.BeginRead(this.headerBuffer, 0, this.headerBuffer.Length, new AsyncCallback(this.ReceiveCallback), stream);
+                // Handled before the next read starts: a read that completes at once runs its
+                // callback on this thread and would hand on the next message first.
                 this.HandleMessage(message);
+                stream.BeginRead(this.headerBuffer, 0, this.headerBuffer.Length, new AsyncCallback(this.ReceiveCallback), stream);
             }
             catch (Exception error)
             {

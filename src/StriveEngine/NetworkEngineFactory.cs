@@ -32,5 +32,21 @@ namespace StriveEngine
         {
             return new StreamServer.StreamContractServer(port, helper);
         }
+
+        /// <summary>
+        /// A new tcp client of the text contract (message + end token) for the server.
+        /// </summary>
+        public static IPassiveEngine CreateTextTcpPassiveEngine(string serverIP, int serverPort, ITextContractHelper helper)
+        {
+            return new TextProtocol.TextSessionHandler(new AgileIPE(serverIP, serverPort), helper);
+        }
+
+        /// <summary>
+        /// A new tcp client of the stream contract (header + body) for the server.
+        /// </summary>
+        public static IPassiveEngine CreateStreamTcpPassiveEngine(string serverIP, int serverPort, IStreamContractHelper helper)
+        {
+            return new StreamProtocol.HeaderedStreamServer(new AgileIPE(serverIP, serverPort), helper);
+        }
     }
 }
