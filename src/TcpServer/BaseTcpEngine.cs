@@ -37,7 +37,7 @@ namespace TcpServer
         private int maxMessageSize = 1024;
         private int writeTimeoutInMSecs = Timeout.Infinite;
         private bool asynMessageQueueEnabled = false;
-        private int maxChannelCacheSize = 2;
+        private int maxChannelCacheSize;
 
         protected BaseTcpEngine()
         {
