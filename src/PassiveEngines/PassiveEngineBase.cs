@@ -174,12 +174,14 @@ namespace PassiveEngines
             }
             catch (Exception ex)
             {
-                this.ReleaseChannel();
                 if (ex is IOException || ex is ObjectDisposedException)
                     this.HandleDisconnect(this.networkStream, true);
                 throw;
             }
-            this.ReleaseChannel();
+            finally
+            {
+                this.ReleaseChannel();
+            }
             this.eventPublisher.LogTrace<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, this.ipEndPoint, msg);
         }
 
