@@ -234,7 +234,7 @@ namespace PassiveEngines
                 return false;
 
             if (msg.Length > this.maxMessageSize)
-                throw new ArgumentException("The message is larger than MaxMessageSize.");
+                throw new Exception(TextHelper.DecodeBase64Text("UwBpAHoAZQAgAG8AZgAgAG0AZQBzAHMAYQBnAGUAIAB0AG8AIABiAGUAIABzAGUAbgB0ACAAbwB2AGUAcgBmAGwAbwB3ACEA"));
 
             while (!this.disposed)
             {

@@ -350,7 +350,7 @@ namespace TcpServer
                 return null;
 
             if (msg.Length > this.maxMessageSize)
-                throw new ArgumentException("The message is larger than MaxMessageSize.");
+                throw new Exception(TextHelper.DecodeBase64Text("UwBpAHoAZQAgAG8AZgAgAG0AZQBzAHMAYQBnAGUAIAB0AG8AIABiAGUAIABzAGUAbgB0ACAAbwB2AGUAcgBmAGwAbwB3ACEA"));
 
             ClientSession session = (ClientSession)this.clients.GetClient(client);
             while (session != null && !session.NetStreamDisposed)

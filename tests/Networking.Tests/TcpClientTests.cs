@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -90,6 +91,7 @@ namespace Networking.Tests
             client.MaxMessageSize = 4;
             StartClient(client);
             IPEndPoint clientEP = TestNet.Take(connected);
+            Assert.ThrowsAny<Exception>(() => client.SendMessageToServer(new byte[5]));
 
             server.SendMessageToClient(clientEP, LengthHeaderContract.Frame("hello"));
             Assert.Same(client, TestNet.Take(clientDisposed));

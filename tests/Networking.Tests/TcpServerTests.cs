@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
@@ -65,6 +66,7 @@ namespace Networking.Tests
             using (TcpClient client = TestNet.Connect(port))
             {
                 IPEndPoint clientEP = TestNet.Take(connected);
+                Assert.ThrowsAny<Exception>(() => server.SendMessageToClient(clientEP, new byte[9]));
                 client.GetStream().Write(Encoding.ASCII.GetBytes("0123456789\n"));
                 Assert.Equal(clientEP, TestNet.Take(disconnected));
                 Assert.True(TestNet.IsClosedByPeer(client));
