@@ -8,19 +8,12 @@ namespace Network
     internal static class NetworkHelper
     {
         /// <summary>
-        /// Reads until count bytes are in the buffer; throws IOException when the peer closes first.
+        /// Reads until count bytes are in the buffer; throws EndOfStreamException when the peer
+        /// closes first.
         /// </summary>
         public static void ReadExactly(Stream stream, byte[] buffer, int offset, int count)
         {
-            while (count > 0)
-            {
-                int read = stream.Read(buffer, offset, count);
-                if (read == 0)
-                    throw new IOException("The connection was closed before the whole block was read.");
-
-                offset += read;
-                count -= read;
-            }
+            stream.ReadExactly(buffer, offset, count);
         }
 
         /// <summary>
