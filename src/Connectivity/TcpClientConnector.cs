@@ -102,7 +102,11 @@ namespace Connectivity
                         List<string> localAddresses = NetworkHelper.GetLocalIpAddressesByFamily(serverAddress.AddressFamily);
                         this.localIp = localAddresses[0];
                     }
-                    this.tcpClient = new TcpClient(new IPEndPoint(IPAddress.Parse(this.localIp), this.localPort));
+                    // Reuse-address is set before the bind, so that a local port left in TIME_WAIT
+                    // can be bound again.
+                    this.tcpClient = new TcpClient(IPAddress.Parse(this.localIp).AddressFamily);
+                    this.tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    this.tcpClient.Client.Bind(new IPEndPoint(IPAddress.Parse(this.localIp), this.localPort));
                 }
                 this.tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 this.tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, this.sendBufferSize);

@@ -72,6 +72,7 @@ namespace StreamProtocol
                 }
                 if ((this.Disposed == false))
                     this.logger.Log(error, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBUAGMAcAAuAFAAYQBzAHMAaQB2AGUALgBQAGEAcwBzAGkAdgBlAFMAdAByAGUAYQBtAFQAYwBwAEUAbgBnAGkAbgBlAC4AUgBlAGMAZQBpAHYAZQBDAGEAbABsAGIAYQBjAGsA"), LogCategory.Standard);
+                this.HandleDisconnect(stream, true);
             }
         }
         

@@ -75,6 +75,11 @@ namespace StreamServer
             int remainBlockSize = blockSize - headerLength;
             NetworkHelper.ReadExactly(stmCtx.NetStream, stmCtx.GetHeaderBytes(), headerLength, remainBlockSize);
             int bodyLength = contractHelper.ParseMessageBodyLength(stmCtx.GetHeaderBytes());
+            if (bodyLength > MaxMessageSize)
+            {
+                DisconnectClient(stmCtx);
+                return null;
+            }
             byte[] messageBuf = null;
             if (bodyLength <= 0)
             {
@@ -124,6 +129,7 @@ namespace StreamServer
                 else
                 {
                     logger.Log(ex, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBUAGMAcAAuAFMAZQByAHYAZQByAC4AUwB0AHIAZQBhAG0AVABjAHAARQBuAGcAaQBuAGUALgBTAGUAcgB2AGUATwB2AGUAcgBMAGEAcAA="), LogCategory.Warning);
+                    DisconnectClient(stmCtx);
                 }
             }
         }

@@ -66,13 +66,14 @@ namespace StriveEngine
                 ipAddress = value;
                 if (ipAddress != null)
                     ipAddress = ipAddress.Trim();
+                ipEndPoint = null;
             }
         }
 
         public int Port
         {
             get { return port; }
-            set { port = value; }
+            set { port = value; ipEndPoint = null; }
         }
 
         public IPEndPoint IPEndPoint
@@ -108,6 +109,11 @@ namespace StriveEngine
             }
 
             return Equals(target);
+        }
+
+        public override int GetHashCode()
+        {
+            return ToString().GetHashCode();
         }
 
         public static bool operator ==(AgileIPE a, AgileIPE b)

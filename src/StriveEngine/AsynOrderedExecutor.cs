@@ -57,14 +57,19 @@ namespace StriveEngine
                 working = true;
             }
 
-            while (queue.Count > 0)
+            try
             {
-                item = queue.Dequeue();
+                while (queue.Count > 0)
+                {
+                    item = queue.Dequeue();
 
-                handlerPointer(item);
+                    handlerPointer(item);
+                }
             }
-
-            working = false;
+            finally
+            {
+                working = false;
+            }
 
             Work();
         }

@@ -21,11 +21,14 @@ namespace StriveEngine
             }
         }
 
-        public void Remove(TKey key)
+        /// <summary>
+        /// Removes the object of the key; false when there was none.
+        /// </summary>
+        public bool Remove(TKey key)
         {
             lock (locker)
             {
-                objects.Remove(key);
+                return objects.Remove(key);
             }
         }
 

@@ -16,12 +16,12 @@ namespace StriveEngine
         public static string EncryptMd5(string pwd, Encoding encoding)
         {
             byte[] array = (byte[])SecurityHelper.GetBytes(encoding, pwd);
-            MD5 mD = new MD5CryptoServiceProvider();
+            using MD5 mD = new MD5CryptoServiceProvider();
             byte[] array2 = (byte[])SecurityHelper.ComputeHash(mD, array);
             StringBuilder builder = new StringBuilder("");
             for (int num = 0; num < array2.Length; num++)
             {
-                SecurityHelper.AppendText(builder, array2[num].ToString("x"));
+                SecurityHelper.AppendText(builder, array2[num].ToString("x2"));
             }
             return builder.ToString();
         }

@@ -114,6 +114,7 @@ namespace TcpServer2
         
         protected override bool DoDetect()
         {
+            Socket socket = null;
             try
             {
                 bool canAccept = true;
@@ -139,7 +140,6 @@ namespace TcpServer2
                         this.ipv6Listener.Start();
                     this.isListening = true;
                 }
-                Socket socket = null;
                 if (this.ipv4Listener.Pending())
                     socket = this.ipv4Listener.AcceptSocket();
                 else if (((this.ipv6Listener != null) 
@@ -169,6 +169,9 @@ namespace TcpServer2
             }
             catch (Exception)
             {
+                // An accepted socket that was not handed on is closed.
+                if ((socket != null))
+                    socket.Close();
                 return false;
             }
         }

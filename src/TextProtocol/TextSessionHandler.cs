@@ -59,6 +59,7 @@ namespace TextProtocol
                 }
                 if ((this.Disposed == false))
                     this.logger.Log(error, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBUAGMAcAAuAFAAYQBzAHMAaQB2AGUALgBQAGEAcwBzAGkAdgBlAFQAZQB4AHQAVABjAHAARQBuAGcAaQBuAGUALgBSAGUAYwBlAGkAdgBlAEMAYQBsAGwAYgBhAGMAawA="), LogCategory.Standard);
+                this.HandleDisconnect(stream, true);
             }
         }
         

@@ -39,4 +39,20 @@ namespace Networking.Tests
             return message;
         }
     }
+
+    /// <summary>
+    /// Stream contract whose header parser rejects every header.
+    /// </summary>
+    internal class FailingHeaderContract : IStreamContractHelper
+    {
+        public int MessageHeaderLength
+        {
+            get { return 4; }
+        }
+
+        public int ParseMessageBodyLength(byte[] head)
+        {
+            throw new FormatException("unreadable header");
+        }
+    }
 }

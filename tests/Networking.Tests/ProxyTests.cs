@@ -41,8 +41,10 @@ namespace Networking.Tests
         [Fact]
         public void ProxyRelaysBothWaysWithOneServerConnectionPerClient()
         {
+            string logPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
             int proxyPort = TestNet.FreePort();
             TCPProxy proxy = new TCPProxy(proxyPort, "127.0.0.1", StartEchoServer());
+            proxy.LogFilePath = logPath;
             BlockingCollection<ConnectionPair> created = new BlockingCollection<ConnectionPair>();
             BlockingCollection<IPEndPoint> disposed = new BlockingCollection<IPEndPoint>();
             proxy.ConnectionPairCreated += created.Add;
@@ -69,7 +71,13 @@ namespace Networking.Tests
                 Assert.Equal(firstEP, TestNet.Take(disposed));
                 Assert.True(TestNet.IsClosedByPeer(first));
                 Assert.DoesNotContain(firstEP, proxy.GetClientList());
+
+                // Each closed pair is reported once, and a normal close logs no error.
+                IPEndPoint secondEP = (IPEndPoint)second.Client.LocalEndPoint;
+                second.Close();
+                Assert.Equal(secondEP, TestNet.Take(disposed));
             }
+            Assert.False(File.Exists(logPath));
         }
 
         [Fact]

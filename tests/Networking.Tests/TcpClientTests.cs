@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Net;
 using System.Text;
 using StriveEngine;
@@ -45,6 +46,7 @@ namespace Networking.Tests
             BlockingCollection<string> sent = new BlockingCollection<string>();
             client.MessageSent += (to, message) => sent.Add(Encoding.ASCII.GetString(message));
             Assert.Equal(client.Port, TestNet.Take(connected).Port);
+            Assert.Contains(new AgileIPE("127.0.0.1", port), new HashSet<AgileIPE> { client.ServerIPEndPoint });
 
             client.SendMessageToServer(Encoding.ASCII.GetBytes("one\n"));
             Assert.Equal("one\n", TestNet.Take(sent));
@@ -83,11 +85,15 @@ namespace Networking.Tests
             server.Dispose();
         }
 
-        [Fact]
-        public void HeaderOverMaxMessageSizeEndsTheStreamClient()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void HeaderItCannotServeEndsTheStreamClient(bool parserFails)
         {
+            // The header declares a body longer than MaxMessageSize, or the contract cannot parse it.
+            IStreamContractHelper contract = parserFails ? new FailingHeaderContract() : new LengthHeaderContract();
             ITcpServerEngine server = StartServer(NetworkEngineFactory.CreateStreamTcpServerEngine(port, new LengthHeaderContract()));
-            IPassiveEngine client = NetworkEngineFactory.CreateStreamTcpPassiveEngine("127.0.0.1", port, new LengthHeaderContract());
+            IPassiveEngine client = NetworkEngineFactory.CreateStreamTcpPassiveEngine("127.0.0.1", port, contract);
             client.MaxMessageSize = 4;
             StartClient(client);
             IPEndPoint clientEP = TestNet.Take(connected);

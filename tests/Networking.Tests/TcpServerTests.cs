@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using StriveEngine;
+using StriveEngine.Core;
 using StriveEngine.Tcp.Server;
 using Xunit;
 
@@ -96,6 +97,27 @@ namespace Networking.Tests
                 Assert.Equal("\x05\0\0\0hello", TestNet.Take(received));
             }
             TestNet.Take(disconnected);
+            server.Dispose();
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void StreamServerDisconnectsAClientWhoseHeaderItCannotServe(bool parserFails)
+        {
+            // The header declares a body longer than MaxMessageSize, or the contract cannot parse it.
+            IStreamContractHelper contract = parserFails ? new FailingHeaderContract() : new LengthHeaderContract();
+            ITcpServerEngine server = NetworkEngineFactory.CreateStreamTcpServerEngine(port, contract);
+            server.MaxMessageSize = 8;
+            Start(server);
+            using (TcpClient client = TestNet.Connect(port))
+            {
+                IPEndPoint clientEP = TestNet.Take(connected);
+                client.GetStream().Write(LengthHeaderContract.Frame("0123456789"));
+                Assert.Equal(clientEP, TestNet.Take(disconnected));
+                Assert.True(TestNet.IsClosedByPeer(client));
+            }
+            Assert.Empty(received);
             server.Dispose();
         }
 

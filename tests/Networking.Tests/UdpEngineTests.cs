@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using StriveEngine;
 using StriveEngine.Core;
@@ -56,6 +57,19 @@ namespace Networking.Tests
             Assert.ThrowsAny<Exception>(() => engine.SendMessage(target, new byte[17]));
             Assert.ThrowsAny<Exception>(() => engine.PostMessage(target, new byte[17]));
             engine.Dispose();
+        }
+
+        [Fact]
+        public void PortTakenForIPv6FailsInitializeAndLeavesTheIPv4PortFree()
+        {
+            using (UdpClient ipv6 = new UdpClient(0, AddressFamily.InterNetworkV6))
+            {
+                int port = ((IPEndPoint)ipv6.Client.LocalEndPoint).Port;
+                IUdpEngine engine = NetworkEngineFactory.CreateUdpEngine();
+                engine.Port = port;
+                Assert.Throws<SocketException>(() => engine.Initialize());
+                new UdpClient(port, AddressFamily.InterNetwork).Close();
+            }
         }
     }
 }

@@ -272,22 +272,25 @@ namespace StriveEngine.Tcp
             }
             catch (Exception ex)
             {
-                DisposeConnectionPair(connPair);
-
-                logFile.Log(ex, TextHelper.DecodeBase64Text("VABDAFAAUAByAG8AeAB5AC4ATwBuAFIAZQBhAGwAUwBlAHIAdgBlAHIARABhAHQAYQA="), Diagnostics.LogCategory.Error);
+                // A read that ended because the pair was closed already is no error.
+                if (DisposeConnectionPair(connPair))
+                    logFile.Log(ex, TextHelper.DecodeBase64Text("VABDAFAAUAByAG8AeAB5AC4ATwBuAFIAZQBhAGwAUwBlAHIAdgBlAHIARABhAHQAYQA="), Diagnostics.LogCategory.Error);
             }
         }
 
-        // Call this procedure when client closed
-        private void DisposeConnectionPair(ConnectionPair connPair)
+        // Call this procedure when client closed; both reads of a pair end then, and only the
+        // first call closes it and returns true.
+        private bool DisposeConnectionPair(ConnectionPair connPair)
         {
-            cmConnectionPairs.Remove(connPair.ClientIPE);
+            if (!cmConnectionPairs.Remove(connPair.ClientIPE))
+                return false;
             connPair.Dispose();
 
             if (ConnectionPairDisposed != null)
             {
                 ConnectionPairDisposed(connPair.ClientIPE);
             }
+            return true;
         }
 
         //Retrieves the list of connected clients
@@ -504,10 +507,9 @@ namespace UdpEngines
             //// read back local address by getsockname
             this.listenPort = oceUdpBase.GetLocalPort();
             this.strIPAddress = oceUdpBase.GetLocalAddress().ToString();
-            oceUdpBase.BeginReceiveAll();
-
             this.channel = oceUdpBase;
             this.channel.DataReceived += new CbDelegate<IPEndPoint, byte[]>(OnDataReceived);
+            oceUdpBase.BeginReceiveAll();
         }
 
         private void OceUdpBase_SocketError(Exception ex)

@@ -134,8 +134,8 @@ namespace App.Transport.Text
             }
             catch (Exception ex)
             {
-                // IO and dispose errors mean the connection is gone; other errors are only logged
-                // and no new read is posted, so the session stays open but stops reading.
+                // IO and dispose errors mean the connection is gone; other errors are logged, and
+                // the session, which no longer reads, is closed.
                 if (ex is IOException || ex is ObjectDisposedException)
                 {
                     DisconnectClient(session);
@@ -143,6 +143,7 @@ namespace App.Transport.Text
                 else
                 {
                     logger.Log(ex, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBUAGMAcAAuAFMAZQByAHYAZQByAC4AVABlAHgAdABUAGMAcABFAG4AZwBpAG4AZQAuAFMAZQByAHYAZQBPAHYAZQByAEwAYQBwAA=="), LogCategory.Error);
+                    DisconnectClient(session);
                 }
             }
         }

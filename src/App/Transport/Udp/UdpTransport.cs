@@ -52,9 +52,17 @@ namespace App.Transport.Udp
             {
                 // The IPv6 socket reuses the port the OS picked for the IPv4 socket, so both
                 // families answer on one port; if that port is taken for IPv6 the constructor
-                // throws.
+                // closes the IPv4 socket and throws.
                 int port = ((IPEndPoint)udpClientXIpv4.Client.LocalEndPoint).Port;      //获取IPv4对象当前正在使用的端口
-                udpClientXIpv6 = new UdpClient(port, AddressFamily.InterNetworkV6);
+                try
+                {
+                    udpClientXIpv6 = new UdpClient(port, AddressFamily.InterNetworkV6);
+                }
+                catch
+                {
+                    udpClientXIpv4.Close();
+                    throw;
+                }
             }
         }
         /// <summary>
@@ -70,7 +78,15 @@ namespace App.Transport.Udp
                 // The IPv6 socket follows the IPv4 socket's actual local port, so a port of 0
                 // still gives both sockets the same OS-assigned number.
                 int cport = ((IPEndPoint)udpClientXIpv4.Client.LocalEndPoint).Port;     //获取IPv4对象当前正在使用的端口
-                udpClientXIpv6 = new UdpClient(cport, AddressFamily.InterNetworkV6);
+                try
+                {
+                    udpClientXIpv6 = new UdpClient(cport, AddressFamily.InterNetworkV6);
+                }
+                catch
+                {
+                    udpClientXIpv4.Close();
+                    throw;
+                }
             }
         }
         /// <summary>
@@ -321,12 +337,22 @@ namespace App.Transport.Udp
                 {
                     return;
                 }
-                // After any other error no new receive is posted, so this socket stops receiving
-                // until BeginReceiveAll is called again.
                 if (ErrorReceived != null)
                 {
                     //socket错误
                     ErrorReceived(ex);
+                }
+                // A failed receive (such as a reset after a send to a closed port) ends only that
+                // receive: the next one is posted.
+                if (data == null)
+                {
+                    try
+                    {
+                        udp.BeginReceive(new AsyncCallback(ReceiverBack), udp);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                 }
             }
             //判断是否收到数据,不接收空
