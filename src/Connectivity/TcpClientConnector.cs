@@ -104,9 +104,10 @@ namespace Connectivity
                     }
                     // Reuse-address is set before the bind, so that a local port left in TIME_WAIT
                     // can be bound again.
-                    this.tcpClient = new TcpClient(IPAddress.Parse(this.localIp).AddressFamily);
+                    IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Parse(this.localIp), this.localPort);
+                    this.tcpClient = new TcpClient(localEndPoint.AddressFamily);
                     this.tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    this.tcpClient.Client.Bind(new IPEndPoint(IPAddress.Parse(this.localIp), this.localPort));
+                    this.tcpClient.Client.Bind(localEndPoint);
                 }
                 this.tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 this.tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, this.sendBufferSize);
