@@ -21,7 +21,7 @@ namespace PassiveEngines
         protected ILogger logger = new NullLogger();
 
         private Connectivity.TcpClientConnector connector;
-        private LogPublisher eventPublisher;
+        private EventPublisher eventPublisher;
         private AgileIPE serverIPEndPoint;
         private DateTime createTime = DateTime.Now;
         private int port = 0;
@@ -35,7 +35,7 @@ namespace PassiveEngines
 
         protected PassiveEngineBase()
         {
-            this.eventPublisher = new LogPublisher(this.logger, this.GetType().FullName);
+            this.eventPublisher = new EventPublisher(this.logger, this.GetType().FullName);
         }
 
         #region Events
@@ -141,7 +141,7 @@ namespace PassiveEngines
 
         protected void HandleMessage(byte[] message)
         {
-            this.eventPublisher.LogTrace<IPEndPoint, byte[]>(nameof(MessageReceived), this.MessageReceived, this.ipEndPoint, message);
+            this.eventPublisher.Raise<IPEndPoint, byte[]>(nameof(MessageReceived), this.MessageReceived, this.ipEndPoint, message);
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace PassiveEngines
             {
                 this.ReleaseChannel();
             }
-            this.eventPublisher.LogTrace<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, this.ipEndPoint, msg);
+            this.eventPublisher.Raise<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, this.ipEndPoint, msg);
         }
 
         public void PostMessageToServer(byte[] msg)
@@ -206,7 +206,7 @@ namespace PassiveEngines
                     {
                         this.networkStream.EndWrite(ar);
                         this.ReleaseChannel();
-                        this.eventPublisher.LogTrace<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, this.ipEndPoint, msg);
+                        this.eventPublisher.Raise<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, this.ipEndPoint, msg);
                     }
                     catch (Exception ex)
                     {
@@ -277,7 +277,7 @@ namespace PassiveEngines
                 this.networkStream.Close();
             if (this.connector != null)
                 this.connector.Dispose();
-            this.eventPublisher.LogError<INetworkEngine>(nameof(EngineDisposed), this.EngineDisposed, this);
+            this.eventPublisher.Raise<INetworkEngine>(nameof(EngineDisposed), this.EngineDisposed, this);
         }
 
         public void DisposeAsyn()

@@ -28,7 +28,7 @@ namespace TcpServer
 
         private TcpServer2.TcpPassiveServer listener;
         private ClientRegistry clients = new ClientRegistry();
-        private LogPublisher eventPublisher;
+        private EventPublisher eventPublisher;
         private DateTime createTime = DateTime.Now;
         private int port = 8000;
         private string ipAddress;
@@ -41,10 +41,10 @@ namespace TcpServer
 
         protected BaseTcpEngine()
         {
-            this.eventPublisher = new LogPublisher(this.logger, this.GetType().FullName);
+            this.eventPublisher = new EventPublisher(this.logger, this.GetType().FullName);
             this.clients.CountChanged += delegate (int count)
             {
-                this.eventPublisher.LogError<int>(nameof(ClientCountChanged), this.ClientCountChanged, count);
+                this.eventPublisher.Raise<int>(nameof(ClientCountChanged), this.ClientCountChanged, count);
             };
         }
 
@@ -197,7 +197,7 @@ namespace TcpServer
             stream.WriteTimeout = this.writeTimeoutInMSecs;
             ClientChannel channel = this.CreateContextKey(stream, (IPEndPoint)address);
             this.clients.AddClient(channel);
-            this.eventPublisher.LogError<IPEndPoint>(nameof(ClientConnected), this.ClientConnected, channel.UserAddress);
+            this.eventPublisher.Raise<IPEndPoint>(nameof(ClientConnected), this.ClientConnected, channel.UserAddress);
             this.ReceiveFirstMessage(channel);
         }
 
@@ -214,12 +214,12 @@ namespace TcpServer
             }
             channel.NetStream.Close();
             this.clients.RemoveClient(channel.UserAddress);
-            this.eventPublisher.LogError<IPEndPoint>(nameof(ClientDisconnected), this.ClientDisconnected, channel.UserAddress);
+            this.eventPublisher.Raise<IPEndPoint>(nameof(ClientDisconnected), this.ClientDisconnected, channel.UserAddress);
         }
 
         protected void RaiseMessageReceived(ClientChannel channel, byte[] message)
         {
-            this.eventPublisher.LogTrace<IPEndPoint, byte[]>(nameof(MessageReceived), this.MessageReceived, channel.UserAddress, message);
+            this.eventPublisher.Raise<IPEndPoint, byte[]>(nameof(MessageReceived), this.MessageReceived, channel.UserAddress, message);
         }
 
         #region Clients
@@ -257,7 +257,7 @@ namespace TcpServer
                 this.listener.Start();
             else
                 this.listener.Stop();
-            this.eventPublisher.LogError<bool>(nameof(ListenerStateChanged), this.ListenerStateChanged, enabled);
+            this.eventPublisher.Raise<bool>(nameof(ListenerStateChanged), this.ListenerStateChanged, enabled);
         }
         #endregion
 
@@ -296,7 +296,7 @@ namespace TcpServer
             {
                 session.DecrementBusy();
             }
-            this.eventPublisher.LogTrace<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, client, msg);
+            this.eventPublisher.Raise<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, client, msg);
         }
 
         public void PostMessageToClient(IPEndPoint client, byte[] msg)
@@ -321,7 +321,7 @@ namespace TcpServer
                     {
                         session.NetStream.EndWrite(ar);
                         session.DecrementOperations();
-                        this.eventPublisher.LogTrace<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, client, msg);
+                        this.eventPublisher.Raise<IPEndPoint, byte[]>(nameof(MessageSent), this.MessageSent, client, msg);
                     }
                     catch (Exception ex)
                     {
@@ -386,7 +386,7 @@ namespace TcpServer
                 this.listener.Dispose();
             }
             this.CloseAllClient();
-            this.eventPublisher.LogError<INetworkEngine>(nameof(EngineDisposed), this.EngineDisposed, this);
+            this.eventPublisher.Raise<INetworkEngine>(nameof(EngineDisposed), this.EngineDisposed, this);
         }
 
         public void DisposeAsyn()

@@ -21,7 +21,7 @@ namespace TcpServer2
             this.isPassiveServer = false;
             this.ipv4Listener = null;
             this.ipv6Listener = null;
-            this.logPublisher = new LogPublisher(new Logging.NullLogger(), TextHelper.DecodeBase64Text("RQBTAEYAcgBhAG0AZQB3AG8AcgBrAC4AQQBnAGkAbABlAFQAYwBwAEwAaQBzAHQAZQBuAGUAcgA="));
+            this.eventPublisher = new EventPublisher(new Logging.NullLogger(), TextHelper.DecodeBase64Text("RQBTAEYAcgBhAG0AZQB3AG8AcgBrAC4AQQBnAGkAbABlAFQAYwBwAEwAaQBzAHQAZQBuAGUAcgA="));
             this.isListening = false;
             this.useGenericDispatch = false;
             this.sendBufferSize = 8192;
@@ -159,11 +159,11 @@ namespace TcpServer2
                 NetworkStream stream = new NetworkStream(socket, true);
                 if ((this.useGenericDispatch == true))
                 {
-                    this.logPublisher.LogFatal<System.Net.Sockets.NetworkStream, System.Net.EndPoint>(TextHelper.DecodeBase64Text(""), this.ConnectionAccepted, stream, socket.RemoteEndPoint);
+                    this.eventPublisher.RaiseAsync<System.Net.Sockets.NetworkStream, System.Net.EndPoint>(TextHelper.DecodeBase64Text(""), this.ConnectionAccepted, stream, socket.RemoteEndPoint);
                 }
                 else
                 {
-                    this.logPublisher.LogTrace<System.Net.Sockets.NetworkStream, System.Net.EndPoint>(TextHelper.DecodeBase64Text(""), this.ConnectionAccepted, stream, socket.RemoteEndPoint);
+                    this.eventPublisher.Raise<System.Net.Sockets.NetworkStream, System.Net.EndPoint>(TextHelper.DecodeBase64Text(""), this.ConnectionAccepted, stream, socket.RemoteEndPoint);
                 }
                 return true;
             }
@@ -202,7 +202,7 @@ namespace TcpServer2
 
         private System.Net.Sockets.TcpListener ipv6Listener;
 
-        private LogPublisher logPublisher;
+        private EventPublisher eventPublisher;
 
         private bool isListening;
 

@@ -351,7 +351,7 @@ namespace UdpEngines
         /// the local port, using zero for auto-alloc.
         /// </summary>
         protected int listenPort = 8000;
-        private Events.LogPublisher uceLogger = new Events.LogPublisher(new Logging.NullLogger(), TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBVAGQAcAAuAEIAYQBzAGUAVQBkAHAARQBuAGcAaQBuAGUA"));
+        private Events.EventPublisher eventPublisher = new Events.EventPublisher(new Logging.NullLogger(), TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBVAGQAcAAuAEIAYQBzAGUAVQBkAHAARQBuAGcAaQBuAGUA"));
         private int intSocketSendBuffSize = 8192;
         private int intSocketReceiveBuffSize = 8192;
         private int intMaxMessageSize = 1024;
@@ -411,12 +411,12 @@ namespace UdpEngines
                 if (value != null)
                 {
                     this.logFile = new Logging.FileLogger(value);
-                    this.uceLogger.SetLogger(logFile);
+                    this.eventPublisher.SetLogger(logFile);
                 }
                 else
                 {
                     this.logFile = new Logging.NullLogger();
-                    this.uceLogger.SetLogger(logFile);
+                    this.eventPublisher.SetLogger(logFile);
                 }
             }
         }
@@ -521,7 +521,7 @@ namespace UdpEngines
         private void OnDataReceived(IPEndPoint ipFrom, byte[] message)
         {
             /// handle the incoming message.
-            this.uceLogger.LogTrace<IPEndPoint, byte[]>(TextHelper.DecodeBase64Text(""), MessageReceived, ipFrom, message);
+            this.eventPublisher.Raise<IPEndPoint, byte[]>(TextHelper.DecodeBase64Text(""), MessageReceived, ipFrom, message);
         }
 
         // Create the udp socket wrapper bound with the local end-point.
@@ -560,7 +560,7 @@ namespace UdpEngines
 
             channel.Send(message, remoteEP);
 
-            this.uceLogger.LogTrace<IPEndPoint, byte[]>(TextHelper.DecodeBase64Text("TQBlAHMAcwBhAGcAZQBTAGUAbgB0AA=="), MessageSent, remoteEP, message);
+            this.eventPublisher.Raise<IPEndPoint, byte[]>(TextHelper.DecodeBase64Text("TQBlAHMAcwBhAGcAZQBTAGUAbgB0AA=="), MessageSent, remoteEP, message);
         }
 
         /// <summary>
@@ -578,7 +578,7 @@ namespace UdpEngines
 
             channel.Post(message, remoteEP);
 
-            this.uceLogger.LogTrace<IPEndPoint, byte[]>(TextHelper.DecodeBase64Text("TQBlAHMAcwBhAGcAZQBTAGUAbgB0AA=="), MessageSent, remoteEP, message);
+            this.eventPublisher.Raise<IPEndPoint, byte[]>(TextHelper.DecodeBase64Text("TQBlAHMAcwBhAGcAZQBTAGUAbgB0AA=="), MessageSent, remoteEP, message);
         }
 
         /// <summary>
