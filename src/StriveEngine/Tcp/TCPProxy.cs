@@ -486,12 +486,12 @@ namespace UdpEngines
         /// </summary>
         public void Initialize()
         {
-            App.Transport.Udp.UdpTransport oceUdpBase = CreateUdpBase();
+            App.Transport.Udp.UdpTransport udpTransport = CreateUdpTransport();
 
-            oceUdpBase.ErrorReceived += new CbDelegate<Exception>(OceUdpBase_SocketError);
+            udpTransport.ErrorReceived += new CbDelegate<Exception>(UdpTransport_ErrorReceived);
 
-            oceUdpBase.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, intSocketSendBuffSize);
-            oceUdpBase.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, intSocketReceiveBuffSize);
+            udpTransport.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, intSocketSendBuffSize);
+            udpTransport.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, intSocketReceiveBuffSize);
 
             //不会触发错误
             // SIO_UDP_CONNRESET is a Windows-only control code.
@@ -500,19 +500,19 @@ namespace UdpEngines
                 uint IOC_IN = 0x80000000;
                 uint IOC_VENDOR = 0x18000000;
                 uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
-                oceUdpBase.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
+                udpTransport.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
             }
 
 
             //// read back local address by getsockname
-            this.listenPort = oceUdpBase.GetLocalPort();
-            this.strIPAddress = oceUdpBase.GetLocalAddress().ToString();
-            this.channel = oceUdpBase;
+            this.listenPort = udpTransport.GetLocalPort();
+            this.strIPAddress = udpTransport.GetLocalAddress().ToString();
+            this.channel = udpTransport;
             this.channel.DataReceived += new CbDelegate<IPEndPoint, byte[]>(OnDataReceived);
-            oceUdpBase.BeginReceiveAll();
+            udpTransport.BeginReceiveAll();
         }
 
-        private void OceUdpBase_SocketError(Exception ex)
+        private void UdpTransport_ErrorReceived(Exception ex)
         {
             this.logFile.Log(ex, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBVAGQAcAAuAEkAUAB2ADYAVQBkAHAAQwBsAGkAZQBuAHQALgBFAG4AZwBpAG4AZQBFAHgAYwBlAHAAdABpAG8AbgA="), Diagnostics.LogCategory.Info);
         }
@@ -525,7 +525,7 @@ namespace UdpEngines
         }
 
         // Create the udp socket wrapper bound with the local end-point.
-        private App.Transport.Udp.UdpTransport CreateUdpBase()
+        private App.Transport.Udp.UdpTransport CreateUdpTransport()
         {
             if (listenPort <= 0 && IPAddress == null)
             {
