@@ -10,7 +10,7 @@ namespace StriveEngine.Tcp
 {
     public class TCPProxy : Connections.EngineBase
     {
-        private TcpServer2.TcpPassiveServer tEngine;
+        private TcpServer2.TcpPassiveServer listener;
         private string strServerIP;
         private int intServerPort;
         private int intPort;
@@ -133,29 +133,29 @@ namespace StriveEngine.Tcp
         /// </summary>
         public void Initialize()
         {
-            tEngine = new TcpServer2.TcpPassiveServer(Port, false);
-            tEngine.SetConnectionCounter(this);
-            tEngine.ConnectionAccepted += new CbDelegate<NetworkStream, EndPoint>(tEngine_ClientConnected);
+            listener = new TcpServer2.TcpPassiveServer(Port, false);
+            listener.SetConnectionCounter(this);
+            listener.ConnectionAccepted += new CbDelegate<NetworkStream, EndPoint>(Listener_ConnectionAccepted);
 
-            tEngine.Start();
+            listener.Start();
         }
 
         // We got a new client connection to the proxy, we should initialize a server connection
         // for this client, and associate this client connection with the server connection,
         // start work. if fail to connect server then we give up this client.
-        private void tEngine_ClientConnected(NetworkStream clientStream, EndPoint clientEndPoint)
+        private void Listener_ConnectionAccepted(NetworkStream clientStream, EndPoint clientEndPoint)
         {
             clientStream.WriteTimeout = writeTimeoutMS;
 
             NetworkStream serverStream = null;
 
             // we initialize a server connection for this client
-            Connectivity.TcpClientConnector factoryObj = null;
+            Connectivity.TcpClientConnector connector = null;
 
             try
             {
-                factoryObj = new Connectivity.TcpClientConnector(ServerIP, ServerPort);
-                serverStream = factoryObj.Connect();
+                connector = new Connectivity.TcpClientConnector(ServerIP, ServerPort);
+                serverStream = connector.Connect();
             }
             catch (Exception ex)
             {
@@ -168,7 +168,7 @@ namespace StriveEngine.Tcp
 
             // new we create both side connections successed, we should initialize this connection
             // pair and start works.
-            ConnectionPair connPair = new ConnectionPair(clientStream, serverStream, (IPEndPoint)clientEndPoint, proxyBufferSize, clientBufferSize, factoryObj.GetLocalPort());
+            ConnectionPair connPair = new ConnectionPair(clientStream, serverStream, (IPEndPoint)clientEndPoint, proxyBufferSize, clientBufferSize, connector.GetLocalPort());
 
             try
             {
