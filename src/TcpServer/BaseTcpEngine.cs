@@ -21,7 +21,7 @@ namespace TcpServer
     /// TcpPassiveServer, keeps the clients in a ClientRegistry and sends to them; the contract
     /// servers read the messages.
     /// </summary>
-    internal abstract class BaseTcpEngine : ITcpServerEngine, Connections.EngineBase
+    internal abstract class BaseTcpEngine : ITcpServerEngine, Connections.IConnectionCounter
     {
         protected ILogger logger = new NullLogger();
         protected volatile bool disposed = false;
@@ -187,7 +187,7 @@ namespace TcpServer
             this.listener.Start();
         }
 
-        int Connections.EngineBase.GetConnectionCount()
+        int Connections.IConnectionCounter.GetConnectionCount()
         {
             return this.ClientCount;
         }

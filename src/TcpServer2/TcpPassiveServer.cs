@@ -58,7 +58,7 @@ namespace TcpServer2
             return this.isListening;
         }
 
-        public void SetConnectionCounter(Connections.EngineBase counter)
+        public void SetConnectionCounter(Connections.IConnectionCounter counter)
         {
             this.connectionCounter = counter;
         }
@@ -206,7 +206,7 @@ namespace TcpServer2
 
         private bool isListening;
 
-        private Connections.EngineBase connectionCounter;
+        private Connections.IConnectionCounter connectionCounter;
 
         private bool useGenericDispatch;
 

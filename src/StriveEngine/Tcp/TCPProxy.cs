@@ -8,7 +8,7 @@ using StriveEngine;
 
 namespace StriveEngine.Tcp
 {
-    public class TCPProxy : Connections.EngineBase
+    public class TCPProxy : Connections.IConnectionCounter
     {
         private TcpServer2.TcpPassiveServer listener;
         private string strServerIP;
@@ -122,7 +122,7 @@ namespace StriveEngine.Tcp
             get { return cmConnectionPairs.Count; }
         }
 
-        int Connections.EngineBase.GetConnectionCount()
+        int Connections.IConnectionCounter.GetConnectionCount()
         {
             return ConnectionCount;
         }
@@ -611,7 +611,7 @@ namespace Connections
 {
     using UdpEngines;
 
-    internal interface EngineBase
+    internal interface IConnectionCounter
     {
         /// <summary>
         /// Retrieved the total connection count.
