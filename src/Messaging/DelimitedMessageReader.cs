@@ -10,11 +10,11 @@ namespace Messaging
     
     internal sealed class DelimitedMessageReader : ClientSession
     {
-        public DelimitedMessageReader(MessageReader para, IPEndPoint address, CbDelegate<ClientChannel, byte[]> pointer) : base(para.GetStream(), address, pointer)
+        public DelimitedMessageReader(MessageReader reader, IPEndPoint address, CbDelegate<ClientChannel, byte[]> pointer) : base(reader.GetStream(), address, pointer)
         {
-            this.reader = para;
+            this.reader = reader;
             this.buffer = new byte[this.reader.GetBufferSize()];
-            this.kmpNext = GenericKMP.Next<byte>(para.GetTokenEnd());
+            this.kmpNext = GenericKMP.Next<byte>(reader.GetTokenEnd());
         }
         
         public byte[] GetBuffer()
@@ -37,7 +37,7 @@ namespace Messaging
             this.filledLength = (this.filledLength + count);
         }
         
-        public byte[] GetOperationCount()
+        public byte[] NextMessage()
         {
             int tokenIndex = GenericKMP.ExecuteKMP<byte>(this.buffer, 0, this.filledLength, this.reader.GetTokenEnd(), this.kmpNext);
             if ((tokenIndex < 0))

@@ -42,11 +42,11 @@ namespace TextProtocol
                     return;
                 }
                 this.messageReader.AddFilledBytes(bytesRead);
-                byte[] message = this.messageReader.GetOperationCount();
+                byte[] message = this.messageReader.NextMessage();
                 while ((message != null))
                 {
                     this.HandleMessage(message);
-                    message = this.messageReader.GetOperationCount();
+                    message = this.messageReader.NextMessage();
                 }
                 stream.BeginRead(this.messageReader.GetBuffer(), this.messageReader.GetFilledLength(), this.messageReader.GetRemainingCapacity(), new AsyncCallback(this.ReceiveCallback), stream);
             }

@@ -111,11 +111,11 @@ namespace App.Transport.Text
                 session.AddFilledBytes(readCount);
                 // Returns one complete delimited message per call and null once no end token
                 // remains, so the loop drains every message in this read.
-                byte[] message = session.GetOperationCount();
+                byte[] message = session.NextMessage();
                 while (message != null)
                 {
                     RaiseMessageReceived(session, message);
-                    message = session.GetOperationCount();
+                    message = session.NextMessage();
                 }
 
                 // Message handlers may have disconnected the session or the server may be
