@@ -13,7 +13,7 @@ namespace App.Transport.Sessions
     abstract class ClientSession : ClientChannel
     {
         private CbDelegate<ClientChannel, byte[]> evBody;        //回调委托指针
-        private ByteOrderedExecutor ameYunao;              //异步请求事件管理
+        private ByteOrderedExecutor asynMessageExecutor;              //异步请求事件管理
         private IPEndPoint endPoint = null;                       //用户的网络地址
         private DateTime time = DateTime.Now;       //上下文创建时间
 
@@ -37,14 +37,14 @@ namespace App.Transport.Sessions
             this.evBody = pointer;                      //"上下文"环境中的回调函数指针
             // The executor is handed EventBody so that each payload reaches the callback together
             // with this session.
-            this.ameYunao = new ByteOrderedExecutor(EventBody);
+            this.asynMessageExecutor = new ByteOrderedExecutor(EventBody);
         }
         private void EventBody(byte[] data) { evBody(this, data); }
 
         /// <summary>
         /// 异步请求事件管理
         /// </summary>
-        public ByteOrderedExecutor AsynMessageExecutor { get { return ameYunao; } }
+        public ByteOrderedExecutor AsynMessageExecutor { get { return asynMessageExecutor; } }
         /// <summary>
         /// 上下文创建的时间
         /// </summary>
