@@ -8,57 +8,57 @@ namespace ConnectionRegistry
 {
     internal sealed class ClientRegistry
     {
-        ObjectManager<System.Net.IPEndPoint, ClientChannel> m_objLst;
+        ObjectManager<System.Net.IPEndPoint, ClientChannel> channels;
 
         public ClientRegistry()
         {
-            m_objLst = new ObjectManager<System.Net.IPEndPoint, ClientChannel>();
+            channels = new ObjectManager<System.Net.IPEndPoint, ClientChannel>();
             CountChanged += OnCountChanged;
         }
 
         public event CbDelegate<int> CountChanged;
 
-        public void AddClient(ClientChannel stmCtx)
+        public void AddClient(ClientChannel channel)
         {
-            m_objLst.Add(stmCtx.UserAddress, stmCtx);
+            channels.Add(channel.UserAddress, channel);
             CountChanged(GetClientCount());
         }
 
         public System.Collections.Generic.List<System.Net.IPEndPoint> GetClientAddresses()
         {
-            return m_objLst.GetKeyList();
+            return channels.GetKeyList();
         }
 
         public void DisconnectAll()
         {
-            foreach (ClientChannel channel in m_objLst.GetAll())
+            foreach (ClientChannel channel in channels.GetAll())
             {
                 channel.NetStream.Close();
                 channel.NetStream.Dispose();
             }
-            m_objLst.Clear();
+            channels.Clear();
             CountChanged(GetClientCount());
         }
 
         public void RemoveClient(System.Net.IPEndPoint remoteEP)
         {
-            m_objLst.Remove(remoteEP);
+            channels.Remove(remoteEP);
             CountChanged(GetClientCount());
         }
 
         public int GetClientCount()
         {
-            return m_objLst.Count;
+            return channels.Count;
         }
 
         public ClientChannel GetClient(System.Net.IPEndPoint remoteEP)
         {
-            return m_objLst.Get(remoteEP);
+            return channels.Get(remoteEP);
         }
 
         public bool HasClient(System.Net.IPEndPoint remoteEP)
         {
-            return m_objLst.Contains(remoteEP);
+            return channels.Contains(remoteEP);
         }
 
         private static void OnCountChanged(int count)
