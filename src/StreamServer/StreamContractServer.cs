@@ -46,8 +46,8 @@ namespace StreamServer
         {
             try
             {
-                BufferedConnection stmCtx = (BufferedConnection)channel;
-                channel.NetStream.BeginRead(stmCtx.GetHeaderBytes(), 0, contractHelper.MessageHeaderLength, new AsyncCallback(ServeOverLap), channel);
+                BufferedConnection connection = (BufferedConnection)channel;
+                channel.NetStream.BeginRead(connection.GetHeaderBytes(), 0, contractHelper.MessageHeaderLength, new AsyncCallback(ServeOverLap), channel);
             }
             catch (Exception ex)
             {
@@ -64,40 +64,40 @@ namespace StreamServer
 
         private byte[] ReadMessage(IAsyncResult ar)
         {
-            BufferedConnection stmCtx = (BufferedConnection)ar.AsyncState;
-            int headerLength = stmCtx.NetStream.EndRead(ar);
+            BufferedConnection connection = (BufferedConnection)ar.AsyncState;
+            int headerLength = connection.NetStream.EndRead(ar);
             if (headerLength == 0)
             {
-                DisconnectClient(stmCtx);
+                DisconnectClient(connection);
                 return null;
             }
             int blockSize = contractHelper.MessageHeaderLength;
             int remainBlockSize = blockSize - headerLength;
-            NetworkHelper.ReadExactly(stmCtx.NetStream, stmCtx.GetHeaderBytes(), headerLength, remainBlockSize);
-            int bodyLength = contractHelper.ParseMessageBodyLength(stmCtx.GetHeaderBytes());
+            NetworkHelper.ReadExactly(connection.NetStream, connection.GetHeaderBytes(), headerLength, remainBlockSize);
+            int bodyLength = contractHelper.ParseMessageBodyLength(connection.GetHeaderBytes());
             if (bodyLength > MaxMessageSize)
             {
-                DisconnectClient(stmCtx);
+                DisconnectClient(connection);
                 return null;
             }
             byte[] messageBuf = null;
             if (bodyLength <= 0)
             {
-                messageBuf = (byte[])stmCtx.GetHeaderBytes().Clone();
+                messageBuf = (byte[])connection.GetHeaderBytes().Clone();
             }
             else
             {
-                messageBuf = new byte[stmCtx.GetHeaderBytes().Length + bodyLength];
-                Buffer.BlockCopy(stmCtx.GetHeaderBytes(), 0, messageBuf, 0, stmCtx.GetHeaderBytes().Length);
-                NetworkHelper.ReadExactly(stmCtx.NetStream, messageBuf, stmCtx.GetHeaderBytes().Length, bodyLength);
+                messageBuf = new byte[connection.GetHeaderBytes().Length + bodyLength];
+                Buffer.BlockCopy(connection.GetHeaderBytes(), 0, messageBuf, 0, connection.GetHeaderBytes().Length);
+                NetworkHelper.ReadExactly(connection.NetStream, messageBuf, connection.GetHeaderBytes().Length, bodyLength);
             }
             return messageBuf;
         }
 
         protected override void ServeOverLap(IAsyncResult ar)
         {
-            BufferedConnection stmCtx = (BufferedConnection)ar.AsyncState;
-            if (stmCtx.NetStreamDisposed)
+            BufferedConnection connection = (BufferedConnection)ar.AsyncState;
+            if (connection.NetStreamDisposed)
                 return;
             try
             {
@@ -106,30 +106,30 @@ namespace StreamServer
                     return;
                 if (AsynMessageQueueEnabled)
                 {
-                    stmCtx.AsynMessageExecutor.WaitOnFull();
+                    connection.AsynMessageExecutor.WaitOnFull();
                     // Queued before the next read starts: a read that completes at once runs its
                     // callback on this thread and would queue the next message first.
-                    stmCtx.AsynMessageExecutor.Enqueue(messageBuf);
-                    if (!disposed && !stmCtx.NetStreamDisposed)
-                        stmCtx.NetStream.BeginRead(stmCtx.GetHeaderBytes(), 0, contractHelper.MessageHeaderLength, new AsyncCallback(ServeOverLap), stmCtx);
+                    connection.AsynMessageExecutor.Enqueue(messageBuf);
+                    if (!disposed && !connection.NetStreamDisposed)
+                        connection.NetStream.BeginRead(connection.GetHeaderBytes(), 0, contractHelper.MessageHeaderLength, new AsyncCallback(ServeOverLap), connection);
                 }
                 else
                 {
-                    RaiseMessageReceived(stmCtx, messageBuf);
-                    if (!disposed && !stmCtx.NetStreamDisposed)
-                        stmCtx.NetStream.BeginRead(stmCtx.GetHeaderBytes(), 0, contractHelper.MessageHeaderLength, new AsyncCallback(ServeOverLap), stmCtx);
+                    RaiseMessageReceived(connection, messageBuf);
+                    if (!disposed && !connection.NetStreamDisposed)
+                        connection.NetStream.BeginRead(connection.GetHeaderBytes(), 0, contractHelper.MessageHeaderLength, new AsyncCallback(ServeOverLap), connection);
                 }
             }
             catch (Exception ex)
             {
                 if (ex is IOException || ex is ObjectDisposedException)
                 {
-                    DisconnectClient(stmCtx);
+                    DisconnectClient(connection);
                 }
                 else
                 {
                     logger.Log(ex, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBUAGMAcAAuAFMAZQByAHYAZQByAC4AUwB0AHIAZQBhAG0AVABjAHAARQBuAGcAaQBuAGUALgBTAGUAcgB2AGUATwB2AGUAcgBMAGEAcAA="), LogCategory.Warning);
-                    DisconnectClient(stmCtx);
+                    DisconnectClient(connection);
                 }
             }
         }
