@@ -46,7 +46,7 @@ namespace StriveEngine
         /// </summary>
         public static IPassiveEngine CreateStreamTcpPassiveEngine(string serverIP, int serverPort, IStreamContractHelper helper)
         {
-            return new StreamProtocol.HeaderedStreamServer(new AgileIPE(serverIP, serverPort), helper);
+            return new StreamProtocol.HeaderedStreamClient(new AgileIPE(serverIP, serverPort), helper);
         }
     }
 }

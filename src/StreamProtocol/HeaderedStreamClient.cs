@@ -7,9 +7,9 @@ namespace StreamProtocol
     using System;
     using System.Net.Sockets;
     
-    internal class HeaderedStreamServer : PassiveEngines.PassiveEngineBase
+    internal class HeaderedStreamClient : PassiveEngines.PassiveEngineBase
     {
-        public HeaderedStreamServer(AgileIPE server, IStreamContractHelper helper)
+        public HeaderedStreamClient(AgileIPE server, IStreamContractHelper helper)
         {
             this.ServerIPEndPoint = server;
             this.contractHelper = helper;
