@@ -87,17 +87,17 @@ namespace Connectivity
             try
             {
                 IPAddress serverAddress = IPAddress.Parse(this.serverIp);
-                if ((serverAddress.AddressFamily == AddressFamily.InterNetworkV6 && Socket.OSSupportsIPv6 == false))
+                if (serverAddress.AddressFamily == AddressFamily.InterNetworkV6 && Socket.OSSupportsIPv6 == false)
                     throw new NotSupportedException(TextHelper.DecodeBase64Text("VABoAGUAIABJAFAAQQBkAGQAcgBlAHMAcwAgAFMAZQByAHYAZQByACAAbABpAHMAdABlAG4AZQBkACAAaQBzACAASQBQAHYANgAgACwAYgB1AHQAIABjAHUAcgByAGUAbgB0ACAATwBTACAAZABvAGUAcwBuACcAdAAgAFMAdQBwAHAAbwByAHQAIABJAFAAdgA2ACAAIQA="));
-                if ((serverAddress.AddressFamily == AddressFamily.InterNetwork && Socket.SupportsIPv4 == false))
+                if (serverAddress.AddressFamily == AddressFamily.InterNetwork && Socket.SupportsIPv4 == false)
                     throw new NotSupportedException(TextHelper.DecodeBase64Text("VABoAGUAIABJAFAAQQBkAGQAcgBlAHMAcwAgAFMAZQByAHYAZQByACAAbABpAHMAdABlAG4AZQBkACAAaQBzACAASQBQAHYANAAgACwAYgB1AHQAIABjAHUAcgByAGUAbgB0ACAATwBTACAAZABvAGUAcwBuACcAdAAgAFMAdQBwAHAAbwByAHQAIABJAFAAdgA0ACAAIQA="));
-                if ((this.localPort <= 0 && this.localIp == null))
+                if (this.localPort <= 0 && this.localIp == null)
                 {
                     this.tcpClient = new TcpClient(serverAddress.AddressFamily);
                 }
                 else
                 {
-                    if ((this.localIp == null))
+                    if (this.localIp == null)
                     {
                         List<string> localAddresses = NetworkHelper.GetLocalIpAddressesByFamily(serverAddress.AddressFamily);
                         this.localIp = localAddresses[0];
@@ -115,12 +115,11 @@ namespace Connectivity
                 this.tcpClient.Connect(this.serverIp, this.serverPort);
                 this.localPort = ((IPEndPoint)tcpClient.Client.LocalEndPoint).Port;
                 this.localIp = ((IPEndPoint)tcpClient.Client.LocalEndPoint).Address.ToString();
-                NetworkStream stream = this.tcpClient.GetStream();
-                return stream;
+                return this.tcpClient.GetStream();
             }
             catch (Exception error)
             {
-                if ((this.tcpClient != null))
+                if (this.tcpClient != null)
                     this.tcpClient.Close();
                 throw error;
             }
@@ -128,7 +127,7 @@ namespace Connectivity
 
         public void Dispose()
         {
-            if ((this.tcpClient != null))
+            if (this.tcpClient != null)
                 this.tcpClient.Close();
         }
 

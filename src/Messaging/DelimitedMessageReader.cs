@@ -40,11 +40,11 @@ namespace Messaging
         public byte[] NextMessage()
         {
             int tokenIndex = GenericKMP.ExecuteKMP<byte>(this.buffer, 0, this.filledLength, this.reader.GetTokenEnd(), this.kmpNext);
-            if ((tokenIndex < 0))
+            if (tokenIndex < 0)
                 return null;
             byte[] message = new byte[(tokenIndex + this.reader.GetTokenEnd().Length)];
             Buffer.BlockCopy(this.buffer, 0, message, 0, message.Length);
-            if ((this.filledLength != message.Length))
+            if (this.filledLength != message.Length)
                 Buffer.BlockCopy(this.buffer, message.Length, this.buffer, 0, (this.filledLength - message.Length));
             this.filledLength = (this.filledLength - message.Length);
             return message;

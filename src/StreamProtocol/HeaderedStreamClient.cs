@@ -35,7 +35,7 @@ namespace StreamProtocol
             try
             {
                 int bytesRead = stream.EndRead(result);
-                if ((bytesRead == 0))
+                if (bytesRead == 0)
                 {
                     this.HandleDisconnect(stream, true);
                     return;
@@ -43,14 +43,14 @@ namespace StreamProtocol
                 int headerLength = this.contractHelper.MessageHeaderLength;
                 NetworkHelper.ReadExactly(stream, this.headerBuffer, bytesRead, (headerLength - bytesRead));
                 int bodyLength = this.contractHelper.ParseMessageBodyLength(this.headerBuffer);
-                if ((bodyLength > this.MaxMessageSize))
+                if (bodyLength > this.MaxMessageSize)
                 {
                     this.HandleDisconnect(stream, true);
                     return;
                 }
                 byte[] message = null;
-                if ((bodyLength <= 0))
-                    message = ((byte[])(this.headerBuffer.Clone()));
+                if (bodyLength <= 0)
+                    message = (byte[])this.headerBuffer.Clone();
                 else
                 {
                     message = new byte[(this.headerBuffer.Length + bodyLength)];
@@ -64,13 +64,12 @@ namespace StreamProtocol
             }
             catch (Exception error)
             {
-                if (((error is System.IO.IOException) 
-                            || (error is ObjectDisposedException)))
+                if ((error is System.IO.IOException) || (error is ObjectDisposedException))
                 {
                     this.HandleDisconnect(stream, true);
                     return;
                 }
-                if ((this.Disposed == false))
+                if (this.Disposed == false)
                     this.logger.Log(error, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBUAGMAcAAuAFAAYQBzAHMAaQB2AGUALgBQAGEAcwBzAGkAdgBlAFMAdAByAGUAYQBtAFQAYwBwAEUAbgBnAGkAbgBlAC4AUgBlAGMAZQBpAHYAZQBDAGEAbABsAGIAYQBjAGsA"), LogCategory.Standard);
                 this.HandleDisconnect(stream, true);
             }

@@ -38,7 +38,7 @@ namespace TcpServer2
             this.ConnectionAccepted += delegate { };
             this.isPassiveServer = passiveServer;
             this.maxConnectionCount = (passiveServer ? int.MaxValue : this.defaultMaxConnections);
-            if ((ip != null))
+            if (ip != null)
                 this.ipv4Listener = new TcpListener(IPAddress.Parse(ip), port);
             else
             {
@@ -47,7 +47,7 @@ namespace TcpServer2
                     this.ipv6Listener = new TcpListener(IPAddress.IPv6Any, port);
             }
             this.ipv4Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, passiveServer);
-            if ((this.ipv6Listener != null))
+            if (this.ipv6Listener != null)
                 this.ipv6Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, passiveServer);
         }
         
@@ -96,7 +96,7 @@ namespace TcpServer2
         public override void Start()
         {
             this.ipv4Listener.Start();
-            if ((this.ipv6Listener != null))
+            if (this.ipv6Listener != null)
                 this.ipv6Listener.Start();
             this.isListening = true;
             this.DetectSpanInSecs = 0;
@@ -107,7 +107,7 @@ namespace TcpServer2
         {
             base.Stop();
             this.ipv4Listener.Stop();
-            if ((this.ipv6Listener != null))
+            if (this.ipv6Listener != null)
                 this.ipv6Listener.Stop();
             this.isListening = false;
         }
@@ -123,27 +123,26 @@ namespace TcpServer2
                                 && (this.connectionCounter.GetConnectionCount() < this.maxConnectionCount)));
                 if ((canAccept == false))
                 {
-                    if ((this.isListening == true))
+                    if (this.isListening == true)
                     {
                         this.ipv4Listener.Stop();
-                        if ((this.ipv6Listener != null))
+                        if (this.ipv6Listener != null)
                             this.ipv6Listener.Stop();
                         this.isListening = false;
                     }
                     Thread.Sleep(this.pollIntervalMs);
                     return true;
                 }
-                if ((this.isListening == false))
+                if (this.isListening == false)
                 {
                     this.ipv4Listener.Start();
-                    if ((this.ipv6Listener != null))
+                    if (this.ipv6Listener != null)
                         this.ipv6Listener.Start();
                     this.isListening = true;
                 }
                 if (this.ipv4Listener.Pending())
                     socket = this.ipv4Listener.AcceptSocket();
-                else if (((this.ipv6Listener != null) 
-                            && this.ipv6Listener.Pending()))
+                else if (this.ipv6Listener != null && this.ipv6Listener.Pending())
                     socket = this.ipv6Listener.AcceptSocket();
                 else
                 {
@@ -157,7 +156,7 @@ namespace TcpServer2
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, this.sendBufferSize);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, this.receiveBufferSize);
                 NetworkStream stream = new NetworkStream(socket, true);
-                if ((this.useGenericDispatch == true))
+                if (this.useGenericDispatch == true)
                 {
                     this.eventPublisher.RaiseAsync<System.Net.Sockets.NetworkStream, System.Net.EndPoint>(TextHelper.DecodeBase64Text(""), this.ConnectionAccepted, stream, socket.RemoteEndPoint);
                 }
@@ -170,7 +169,7 @@ namespace TcpServer2
             catch (Exception)
             {
                 // An accepted socket that was not handed on is closed.
-                if ((socket != null))
+                if (socket != null)
                     socket.Close();
                 return false;
             }
@@ -188,7 +187,7 @@ namespace TcpServer2
         public void Dispose()
         {
             this.ipv4Listener.Server.Close();
-            if ((this.ipv6Listener != null))
+            if (this.ipv6Listener != null)
                 this.ipv6Listener.Server.Close();
         }
         

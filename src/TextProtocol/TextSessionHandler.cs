@@ -36,14 +36,14 @@ namespace TextProtocol
             try
             {
                 int bytesRead = stream.EndRead(result);
-                if ((bytesRead == 0))
+                if (bytesRead == 0)
                 {
                     this.HandleDisconnect(stream, true);
                     return;
                 }
                 this.messageReader.AddFilledBytes(bytesRead);
                 byte[] message = this.messageReader.NextMessage();
-                while ((message != null))
+                while (message != null)
                 {
                     this.HandleMessage(message);
                     message = this.messageReader.NextMessage();
@@ -52,12 +52,12 @@ namespace TextProtocol
             }
             catch (Exception error)
             {
-                if (((error is System.IO.IOException) || (error is ObjectDisposedException)))
+                if ((error is System.IO.IOException) || (error is ObjectDisposedException))
                 {
                     this.HandleDisconnect(stream, true);
                     return;
                 }
-                if ((this.Disposed == false))
+                if (this.Disposed == false)
                     this.logger.Log(error, TextHelper.DecodeBase64Text("UwB0AHIAaQB2AGUARQBuAGcAaQBuAGUALgBUAGMAcAAuAFAAYQBzAHMAaQB2AGUALgBQAGEAcwBzAGkAdgBlAFQAZQB4AHQAVABjAHAARQBuAGcAaQBuAGUALgBSAGUAYwBlAGkAdgBlAEMAYQBsAGwAYgBhAGMAawA="), LogCategory.Standard);
                 this.HandleDisconnect(stream, true);
             }
