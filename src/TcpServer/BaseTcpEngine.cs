@@ -26,7 +26,7 @@ namespace TcpServer
         protected ILogger logger = new NullLogger();
         protected volatile bool disposed = false;
 
-        private TcpServer2.TcpPassiveServer listener;
+        private TcpPassiveServer listener;
         private ClientRegistry clients = new ClientRegistry();
         private EventPublisher eventPublisher;
         private DateTime createTime = DateTime.Now;
@@ -179,7 +179,7 @@ namespace TcpServer
 
         public void Initialize()
         {
-            this.listener = new TcpServer2.TcpPassiveServer(this.port, false, this.ipAddress);
+            this.listener = new TcpPassiveServer(this.port, false, this.ipAddress);
             this.listener.SetSendBufferSize(this.socketSendBuffSize);
             this.listener.SetReceiveBufferSize(this.socketReceiveBuffSize);
             this.listener.SetConnectionCounter(this);

@@ -10,7 +10,7 @@ namespace StriveEngine.Tcp
 {
     public class TCPProxy : Connections.IConnectionCounter
     {
-        private TcpServer2.TcpPassiveServer listener;
+        private TcpServer.TcpPassiveServer listener;
         private string strServerIP;
         private int intServerPort;
         private int intPort;
@@ -133,7 +133,7 @@ namespace StriveEngine.Tcp
         /// </summary>
         public void Initialize()
         {
-            listener = new TcpServer2.TcpPassiveServer(Port, false);
+            listener = new TcpServer.TcpPassiveServer(Port, false);
             listener.SetConnectionCounter(this);
             listener.ConnectionAccepted += new CbDelegate<NetworkStream, EndPoint>(Listener_ConnectionAccepted);
 

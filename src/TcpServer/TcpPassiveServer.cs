@@ -1,4 +1,4 @@
-namespace TcpServer2
+namespace TcpServer
 {
     using Events;
     using StriveEngine;
