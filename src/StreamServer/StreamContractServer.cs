@@ -5,7 +5,7 @@ using StriveEngine;
 using StriveEngine.Core;
 
 using TcpServer;
-using Transport2;
+using Transport;
 using Network;
 using Diagnostics;
 using Sessions;

@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using StriveEngine;
 
-namespace Transport2
+namespace Transport
 {    
     internal sealed class BufferedConnection : App.Transport.Sessions.ClientSession
     {
